@@ -18,6 +18,7 @@ internal static class Native
     public const int DI_NORMAL = 0x0003;
     public const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;
     public const int BI_RGB = 0;
+    public const uint DIB_RGB_COLORS = 0;
 
     [DllImport("user32.dll")] public static extern IntPtr GetDC(IntPtr hWnd);
     [DllImport("user32.dll")] public static extern int ReleaseDC(IntPtr hWnd, IntPtr hdc);
