@@ -52,8 +52,6 @@ public sealed record StrokeAnn(IReadOnlyList<Point> Points, Color Color, float W
     }
 }
 
-public enum ShapeKind { Rectangle, Ellipse, Line, Arrow }
-
 public sealed record ShapeAnn(ShapeKind Kind, Point A, Point B, Color Color, float Width) : Annotation
 {
     /// <summary>

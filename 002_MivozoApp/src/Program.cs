@@ -50,6 +50,6 @@ static class ApplicationConfiguration
         // These three settings must come before any form or control is created.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        Mivozo.Core.CaptureTarget.EnableDpiAwareness();
     }
 }
