@@ -134,7 +134,7 @@ public sealed class IMFSinkWriter : IDisposable
             throw new InvalidOperationException("MF_E_INVALIDREQUEST: every stream needs its input media type first.");
         uint bitrate = _outputs[_video].Get(MediaTypeAttributeKeys.AvgBitrate, 0u);
         _ffmpeg = Run($"-f rawvideo -pix_fmt bgra -video_size {_w}x{_h} -framerate {_fpsNum}/{_fpsDen} -i pipe:0 " +
-            $"-c:v libx264 -preset veryfast -pix_fmt yuv420p -g {2 * _fpsNum / _fpsDen} " +
+            $"-c:v libx264 -preset veryfast -pix_fmt yuv420p -g {Math.Max(1, _fpsNum / _fpsDen)} " +
             (bitrate > 0 ? $"-b:v {bitrate} " : "") + Container() + Quote(_path), input: true);
         if (_audio >= 0) _pcm = new FileStream(_path + ".pcm", FileMode.Create, FileAccess.Write, FileShare.None);
     }
