@@ -399,8 +399,8 @@ internal static class SelfTests
         }
         var devices = new[]
         {
-            Mivozo.Core.Ocr.OcrDevice.DirectMl, Mivozo.Core.Ocr.OcrDevice.Cuda,
-            Mivozo.Core.Ocr.OcrDevice.OpenVino, Mivozo.Core.Ocr.OcrDevice.Cpu,
+            Mivozo.Core.Ocr.OcrDevice.Auto, Mivozo.Core.Ocr.OcrDevice.Gpu,
+            Mivozo.Core.Ocr.OcrDevice.Npu, Mivozo.Core.Ocr.OcrDevice.Cpu,
         };
         foreach (var dev in devices)
         {
@@ -428,7 +428,7 @@ internal static class SelfTests
         }
 
         // Tight crop of just the Thai line: the detector must still find it.
-        using (var engine = new Mivozo.Core.Ocr.PaddleOcrEngine(models, Mivozo.Core.Ocr.OcrDevice.DirectMl))
+        using (var engine = new Mivozo.Core.Ocr.PaddleOcrEngine(models, Mivozo.Core.Ocr.OcrDevice.Auto))
         using (var tight = img.Clone(new Rectangle(18, 68, 120, 30), img.PixelFormat))
         {
             var got = engine.Recognize(tight).Text;
