@@ -20,7 +20,7 @@ public abstract record Annotation
     };
 }
 
-public sealed record StrokeAnn(IReadOnlyList<Point> Points, Color Color, float Width, bool Highlighter) : Annotation
+public sealed record StrokeAnn(IReadOnlyList<Point> Points, Color Color, float Width, bool Highlighter = false) : Annotation
 {
     public override void Draw(Graphics g, Bitmap a)
     {
@@ -123,4 +123,48 @@ public sealed record StepAnn(Point Center, int Number, Color Color) : Annotation
     }
     public override Annotation Translate(int dx, int dy) => this with { Center = new Point(Center.X + dx, Center.Y + dy) };
     public override Rectangle Bounds => new(Center.X - 14, Center.Y - 14, 28, 28);
+}
+
+public sealed record PixelateAnn(Rectangle Area, int Block) : Annotation
+{
+    /// <summary>
+    /// Each Block x Block cell of the area is filled with the average colour of the base image
+    /// under it, so what lies beneath can't be read; cells at the area's right and bottom edges may
+    /// be smaller.
+    /// </summary>
+    public override void Draw(Graphics g, Bitmap a)
+    {
+        var r = Rectangle.Intersect(Area, new Rectangle(Point.Empty, a.Size));
+        if (r.Width <= 0 || r.Height <= 0 || Block < 1) return;
+        var px = new int[r.Width * r.Height];
+        var d = a.LockBits(r, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        try
+        {
+            for (int y = 0; y < r.Height; y++)
+                System.Runtime.InteropServices.Marshal.Copy(d.Scan0 + y * d.Stride, px, y * r.Width, r.Width);
+        }
+        finally { a.UnlockBits(d); }
+        // Cells are filled edge to edge, so smoothing left on by an earlier annotation would blur
+        // their seams; it is restored afterwards.
+        var smoothing = g.SmoothingMode;
+        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
+        for (int cy = 0; cy < r.Height; cy += Block)
+            for (int cx = 0; cx < r.Width; cx += Block)
+            {
+                int w = Math.Min(Block, r.Width - cx), h = Math.Min(Block, r.Height - cy);
+                long sa = 0, sr = 0, sg = 0, sb = 0;
+                for (int y = cy; y < cy + h; y++)
+                    for (int x = cx; x < cx + w; x++)
+                    {
+                        var c = px[y * r.Width + x];
+                        sa += (c >> 24) & 255; sr += (c >> 16) & 255; sg += (c >> 8) & 255; sb += c & 255;
+                    }
+                int n = w * h;
+                using var b = new SolidBrush(Color.FromArgb((int)(sa / n), (int)(sr / n), (int)(sg / n), (int)(sb / n)));
+                g.FillRectangle(b, r.X + cx, r.Y + cy, w, h);
+            }
+        g.SmoothingMode = smoothing;
+    }
+    public override Annotation Translate(int dx, int dy) => this with { Area = new Rectangle(Area.X + dx, Area.Y + dy, Area.Width, Area.Height) };
+    public override Rectangle Bounds => Area;
 }
