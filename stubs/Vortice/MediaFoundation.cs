@@ -133,7 +133,7 @@ public sealed class IMFSinkWriter : IDisposable
         if (_video < 0 || _w <= 0 || _fpsNum <= 0 || (_audio >= 0 && _aRate <= 0))
             throw new InvalidOperationException("MF_E_INVALIDREQUEST: every stream needs its input media type first.");
         uint bitrate = _outputs[_video].Get(MediaTypeAttributeKeys.AvgBitrate, 0u);
-        _ffmpeg = Run($"-f rawvideo -pix_fmt bgra -video_size {_w}x{_h} -framerate {_fpsNum}/{_fpsDen} -i pipe:0 " +
+        _ffmpeg = Run($"-probesize 32 -analyzeduration 0 -f rawvideo -pix_fmt bgra -video_size {_w}x{_h} -framerate {_fpsNum}/{_fpsDen} -i pipe:0 " +
             $"-c:v libx264 -preset veryfast -pix_fmt yuv420p -g {Math.Max(1, _fpsNum / _fpsDen)} " +
             (bitrate > 0 ? $"-b:v {bitrate} " : "") + Container() + Quote(_path), input: true);
         if (_audio >= 0) _pcm = new FileStream(_path + ".pcm", FileMode.Create, FileAccess.Write, FileShare.None);
@@ -209,7 +209,7 @@ public sealed class IMFSinkWriter : IDisposable
         catch (IOException ex) { throw new SharpGenException(Result.Fail, "ffmpeg stopped taking frames: " + Log(), ex); }
     }
 
-    private string Container() => "-f mp4 " + (_fragmented ? "-movflags frag_keyframe+empty_moov+default_base_moof " : "");
+    private string Container() => "-f mp4 " + (_fragmented ? "-movflags frag_keyframe+empty_moov+default_base_moof -flush_packets 1 " : "");
 
     private Process Run(string args, bool input)
     {
