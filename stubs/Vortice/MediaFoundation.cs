@@ -102,10 +102,7 @@ public sealed class IMFSinkWriter : IDisposable
         if (major == MediaTypeGuids.Video && sub == VideoFormatGuids.H264 && _video < 0) _video = _outputs.Count;
         else if (major == MediaTypeGuids.Audio && sub == AudioFormatGuids.Aac && _audio < 0) _audio = _outputs.Count;
         else throw new NotSupportedException("This sink writer takes one H.264 video stream and one AAC audio stream.");
-        var copy = new IMFMediaType();
-        foreach (var k in new[] { MediaTypeAttributeKeys.AvgBitrate, MediaTypeAttributeKeys.AudioAvgBytesPerSecond })
-            copy.Set(k, targetMediaType.Get(k, 0u));
-        _outputs.Add(copy);
+        _outputs.Add(targetMediaType);
         return _outputs.Count - 1;
     }
 
@@ -114,9 +111,12 @@ public sealed class IMFSinkWriter : IDisposable
         var sub = inputMediaType.Get<Guid>(MediaTypeAttributeKeys.Subtype);
         if (streamIndex == _video && sub == VideoFormatGuids.Rgb32)
         {
-            (_w, _h) = Unpack(inputMediaType.Get<ulong>(MediaTypeAttributeKeys.FrameSize));
-            var (num, den) = Unpack(inputMediaType.Get<ulong>(MediaTypeAttributeKeys.FrameRate));
-            _fpsNum = num; _fpsDen = den;
+            ulong size = inputMediaType.Get<ulong>(MediaTypeAttributeKeys.FrameSize), rate = inputMediaType.Get<ulong>(MediaTypeAttributeKeys.FrameRate);
+            var o = _outputs[_video];
+            if (o.Get(MediaTypeAttributeKeys.FrameSize, size) != size || o.Get(MediaTypeAttributeKeys.FrameRate, rate) != rate)
+                throw new NotSupportedException("The encoded frame size and rate must be the input's.");
+            (_w, _h) = Unpack(size);
+            (_fpsNum, _fpsDen) = Unpack(rate);
         }
         else if (streamIndex == _audio && sub == AudioFormatGuids.Pcm && inputMediaType.Get<uint>(MediaTypeAttributeKeys.AudioBitsPerSample) == 16)
         {
@@ -133,29 +133,29 @@ public sealed class IMFSinkWriter : IDisposable
         if (_video < 0 || _w <= 0 || _fpsNum <= 0 || (_audio >= 0 && _aRate <= 0))
             throw new InvalidOperationException("MF_E_INVALIDREQUEST: every stream needs its input media type first.");
         uint bitrate = _outputs[_video].Get(MediaTypeAttributeKeys.AvgBitrate, 0u);
+        if (_audio >= 0) _pcm = new FileStream(_path + ".pcm", FileMode.Create, FileAccess.Write, FileShare.None);
         _ffmpeg = Run($"-probesize 32 -analyzeduration 0 -f rawvideo -pix_fmt bgra -video_size {_w}x{_h} -framerate {_fpsNum}/{_fpsDen} -i pipe:0 " +
             $"-c:v libx264 -preset veryfast -pix_fmt yuv420p -g {Math.Max(1, _fpsNum / _fpsDen)} " +
             (bitrate > 0 ? $"-b:v {bitrate} " : "") + Container() + Quote(_path), input: true);
-        if (_audio >= 0) _pcm = new FileStream(_path + ".pcm", FileMode.Create, FileAccess.Write, FileShare.None);
     }
 
     public void WriteSample(int streamIndex, IMFSample sample)
     {
         if (_ffmpeg is null) throw new InvalidOperationException("MF_E_INVALIDREQUEST: BeginWriting was not called.");
-        var data = sample.Buffers.SelectMany(b => { var a = new byte[b.CurrentLength]; Marshal.Copy(b.Data, a, 0, a.Length); return a; }).ToArray();
         if (streamIndex == _video)
         {
-            if (data.Length != _w * _h * 4) throw new ArgumentException($"A video sample must hold {_w}x{_h} RGB32 pixels.");
+            if (sample.Buffers.Sum(b => b.CurrentLength) != _w * _h * 4) throw new ArgumentException($"A video sample must hold {_w}x{_h} RGB32 pixels.");
             // Each sample takes the frame slot nearest its time. Slots it skipped show the previous
             // frame again; a second sample in the same slot replaces the first.
             long slot = (sample.SampleTime * _fpsNum + Hns * _fpsDen / 2) / (Hns * _fpsDen);
             if (_pending is not null && slot > _pendingSlot) WriteFrames(slot);
             else slot = Math.Max(slot, _pendingSlot);
-            _pending = data; _pendingSlot = slot; _pendingDur = sample.SampleDuration;
+            _pending = Bytes(sample, _pending); _pendingSlot = slot; _pendingDur = sample.SampleDuration;
         }
         else if (streamIndex == _audio)
         {
             // Audio is placed by its time too: a gap becomes silence, an overlap is cut off.
+            var data = Bytes(sample);
             long at = sample.SampleTime * _aBytesPerSec / Hns;
             at -= at % _aBlock;
             if (at > _pcmBytes) _pcm!.Write(new byte[at - _pcmBytes], 0, (int)(at - _pcmBytes));
@@ -207,6 +207,14 @@ public sealed class IMFSinkWriter : IDisposable
             for (; _written < untilSlot; _written++) _ffmpeg!.StandardInput.BaseStream.Write(_pending!, 0, _pending!.Length);
         }
         catch (IOException ex) { throw new SharpGenException(Result.Fail, "ffmpeg stopped taking frames: " + Log(), ex); }
+    }
+
+    private static byte[] Bytes(IMFSample sample, byte[]? reuse = null)
+    {
+        int len = sample.Buffers.Sum(b => b.CurrentLength), at = 0;
+        var data = reuse?.Length == len ? reuse : new byte[len];
+        foreach (var b in sample.Buffers) { Marshal.Copy(b.Data, data, at, b.CurrentLength); at += b.CurrentLength; }
+        return data;
     }
 
     private string Container() => "-f mp4 " + (_fragmented ? "-movflags frag_keyframe+empty_moov+default_base_moof -flush_packets 1 " : "");
