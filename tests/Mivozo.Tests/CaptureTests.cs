@@ -37,8 +37,12 @@ public class CaptureTests
             for (int i = 0; i < 4; i++)
                 using (var b = new SolidBrush(Quarters[i])) e.Graphics.FillRectangle(b, i % 2 * w, i / 2 * h, w, h);
         };
+        bool painted = false;
+        (content ?? f).Paint += (_, _) => painted = true;
         f.Show();
-        Pump(400);
+        // Until the first paint has reached the screen (a slow first start gets up to 5 s).
+        for (int i = 0; i < 500 && !painted; i++) Pump(10);
+        Pump(200);
         return f;
     }
 
