@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace Windows.Storage.Streams
 {
-    public interface IBuffer { uint Capacity { get; } uint Length { get; set; } }
+    public interface IBuffer { }
 }
 
 namespace System.Runtime.InteropServices.WindowsRuntime
@@ -21,8 +21,6 @@ namespace System.Runtime.InteropServices.WindowsRuntime
         sealed class ArrayBuffer(byte[] data) : IBuffer
         {
             public byte[] Data { get; } = data;
-            public uint Capacity => (uint)Data.Length;
-            public uint Length { get; set; } = (uint)data.Length;
         }
 
         public static IBuffer AsBuffer(this byte[] source) => new ArrayBuffer(source);
@@ -43,26 +41,19 @@ namespace Windows.Graphics.Imaging
     using Windows.Storage.Streams;
 
     public enum BitmapPixelFormat { Bgra8 = 87 }
-    public enum BitmapAlphaMode { Premultiplied = 0, Straight = 1, Ignore = 2 }
+    public enum BitmapAlphaMode { Premultiplied = 0 }
 
     public sealed class SoftwareBitmap : IDisposable
     {
-        private SoftwareBitmap(byte[] pixels, BitmapPixelFormat format, int width, int height, BitmapAlphaMode alpha)
-        {
-            Pixels = pixels; BitmapPixelFormat = format; PixelWidth = width; PixelHeight = height; BitmapAlphaMode = alpha;
-        }
+        private SoftwareBitmap(byte[] pixels) => Pixels = pixels;
 
         internal byte[] Pixels { get; }
-        public BitmapPixelFormat BitmapPixelFormat { get; }
-        public BitmapAlphaMode BitmapAlphaMode { get; }
-        public int PixelWidth { get; }
-        public int PixelHeight { get; }
 
         public static SoftwareBitmap CreateCopyFromBuffer(IBuffer source, BitmapPixelFormat format, int width, int height, BitmapAlphaMode alpha)
         {
             var bytes = System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.Bytes(source);
             if (bytes.Length < width * height * 4) throw new ArgumentException("The buffer is smaller than the bitmap.", nameof(source));
-            return new SoftwareBitmap((byte[])bytes.Clone(), format, width, height, alpha);
+            return new SoftwareBitmap((byte[])bytes.Clone());
         }
 
         public void Dispose() { }
