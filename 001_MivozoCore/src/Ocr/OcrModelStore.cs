@@ -54,27 +54,28 @@ public sealed class OcrModelStore
         if (missing.Count == 0) return;
         Directory.CreateDirectory(Dir);
 
-        // All responses are opened first, so the total is known before the first byte arrives.
-        var responses = new List<HttpResponseMessage>();
-        var part = "";
-        try
+        // The sizes are asked first (HEAD), so the progress has its total before the first byte;
+        // then the files come one at a time.
+        string Url(string f) => source.TrimEnd('/') + "/" + f;
+        long total = 0, done = 0;
+        foreach (var f in missing)
         {
-            foreach (var f in missing)
+            using var head = await Http.SendAsync(new HttpRequestMessage(HttpMethod.Head, Url(f))).ConfigureAwait(false);
+            Check(head, f);
+            total += head.Content.Headers.ContentLength ?? 0;
+        }
+        if (total == 0) total = DownloadSize;
+
+        var buf = new byte[81920];
+        foreach (var f in missing)
+        {
+            var part = PathOf(f) + ".part";
+            try
             {
-                var r = await Http.GetAsync(source.TrimEnd('/') + "/" + f, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
-                responses.Add(r);
-                if (!r.IsSuccessStatusCode)
-                    throw new HttpRequestException($"{f}: {(int)r.StatusCode} {r.ReasonPhrase}");
-            }
-            long total = responses.All(r => r.Content.Headers.ContentLength is not null)
-                ? responses.Sum(r => r.Content.Headers.ContentLength!.Value) : DownloadSize;
-            long done = 0;
-            var buf = new byte[81920];
-            for (int i = 0; i < missing.Count; i++)
-            {
-                part = PathOf(missing[i]) + ".part";
+                using var response = await Http.GetAsync(Url(f), HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+                Check(response, f);
                 long got = 0;
-                using (var input = await responses[i].Content.ReadAsStreamAsync().ConfigureAwait(false))
+                using (var input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                 using (var output = File.Create(part))
                 {
                     int n;
@@ -85,17 +86,20 @@ public sealed class OcrModelStore
                         progress?.Report((done, Math.Max(total, done)));
                     }
                 }
-                if (responses[i].Content.Headers.ContentLength is long want && got != want)
-                    throw new IOException($"{missing[i]}: the download broke off after {got} of {want} bytes.");
-                File.Move(part, PathOf(missing[i]));
-                part = "";
+                if (response.Content.Headers.ContentLength is long want && got != want)
+                    throw new IOException($"{f}: the download broke off after {got} of {want} bytes.");
+                File.Move(part, PathOf(f));
+            }
+            finally
+            {
+                if (File.Exists(part)) File.Delete(part);
             }
         }
-        finally
-        {
-            foreach (var r in responses) r.Dispose();
-            if (part.Length > 0) try { File.Delete(part); } catch (IOException) { }
-        }
+    }
+
+    static void Check(HttpResponseMessage r, string file)
+    {
+        if (!r.IsSuccessStatusCode) throw new HttpRequestException($"{file}: {(int)r.StatusCode} {r.ReasonPhrase}");
     }
 
     /// <summary>Makes <paramref name="dir"/> a complete model folder, downloading only what it lacks.</summary>
