@@ -307,6 +307,18 @@ API Window GetForegroundWindow(void)
     return app(f);
 }
 
+/* Raises the window's top-level and gives it the keyboard focus; once it is gone the focus
+   follows the pointer again. */
+API BOOL SetForegroundWindow(Window w)
+{
+    Window t;
+    if (!w || !X() || !(t = app(w))) return 0;
+    XRaiseWindow(d, t);
+    XSetInputFocus(d, t, RevertToPointerRoot, CurrentTime);
+    XSync(d, False);
+    return 1;
+}
+
 API BOOL IsWindowVisible(Window w)
 {
     XWindowAttributes a;
