@@ -12,6 +12,6 @@ public sealed record RecordOptions(
     bool Cursor = true,
     bool SystemAudio = false,
     EngineKind Engine = EngineKind.Auto,
-    IntPtr Window = default,       // hwnd: capture this window (and follow it) instead of Area
+    nint Window = default,         // hwnd: capture this window (and follow it) instead of Area
     bool CrashSafe = true,         // fragmented MP4 — recoverable after a kill
     int QueueFrames = 8);

@@ -218,7 +218,7 @@ sealed class PillButton : HotControl
 {
     readonly Color _fill;
     readonly string _glyph;
-    public PillButton(string glyph, string text, Color fill, int width)
+    public PillButton(string glyph, string text, Color fill, int width = 120)
     {
         _glyph = glyph;
         Text = text;
