@@ -43,9 +43,11 @@ public sealed class ChangingWindow : IDisposable
 }
 
 [Collection("Video")]
-public class VideoTests : IClassFixture<ChangingWindow>
+public class VideoTests : IClassFixture<ChangingWindow>, IDisposable
 {
     readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mivozo-video-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
 
     static RecordResult Record(RecordOptions o, int ms)
     {
