@@ -137,11 +137,13 @@ public sealed record PixelateAnn(Rectangle Area, int Block) : Annotation
         var r = Rectangle.Intersect(Area, new Rectangle(Point.Empty, a.Size));
         if (r.Width <= 0 || r.Height <= 0 || Block < 1) return;
         var px = new int[r.Width * r.Height];
-        var d = a.LockBits(r, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        // The whole image is locked and only the area's rows are read: libgdiplus writes a locked
+        // part back to the image's origin on unlock, even read-only.
+        var d = a.LockBits(new Rectangle(Point.Empty, a.Size), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         try
         {
             for (int y = 0; y < r.Height; y++)
-                System.Runtime.InteropServices.Marshal.Copy(d.Scan0 + y * d.Stride, px, y * r.Width, r.Width);
+                System.Runtime.InteropServices.Marshal.Copy(d.Scan0 + (r.Y + y) * d.Stride + r.X * 4, px, y * r.Width, r.Width);
         }
         finally { a.UnlockBits(d); }
         // Cells are filled edge to edge, so smoothing left on by an earlier annotation would blur
