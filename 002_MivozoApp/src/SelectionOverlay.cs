@@ -85,11 +85,19 @@ public sealed class SelectionOverlay : Form {
 
     /// <summary>Shows the overlay and blocks in its modal loop until the user confirms (the pick) or cancels (null).</summary>
     public static PickResult? Pick(CaptureMode mode, bool cursor, int delaySec) {
-        using var shot = Screenshot.Capture(CaptureTarget.FullScreen(), false, EngineKind.Gdi, out _);
+        // One GDI grab is the frozen backdrop, whatever the screen shows: Screenshot.Capture would wait
+        // up to 1.5 s on a black screen, and the overlay would come up late.
+        using var src = new GdiFrameSource(CaptureTarget.FullScreen());
+        var buf = new byte[src.Width * src.Height * 4];
+        src.TryGrab(buf, false);
+        using var shot = Screenshot.FromBgra(buf, src.Width, src.Height);
         using var f = new SelectionOverlay(mode, cursor, delaySec, shot);
         Current = f;
         try { f.ShowDialog(); }
         finally { Current = null; }
+        // Under Mono the closed window leaves the screen only once messages are handled again, and the
+        // caller captures the screen next.
+        f.Dispose(); Application.DoEvents();
         return f._result;
     }
 
