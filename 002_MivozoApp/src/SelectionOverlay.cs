@@ -22,7 +22,6 @@ public sealed class SelectionOverlay : Form {
     static readonly int[] Delays = { 0, 3, 5, 10 };
     const int Grip = 8, Threshold = 4;
 
-    readonly CaptureMode _mode;
     readonly Rectangle _vs = CaptureTarget.FullScreen();
     readonly Bitmap _shot, _dim;
     readonly List<PillButton> _buttons = new();
@@ -36,7 +35,7 @@ public sealed class SelectionOverlay : Form {
     PickResult? _result;
 
     SelectionOverlay(CaptureMode mode, bool cursor, int delaySec, Bitmap shot) {
-        _mode = mode; _cursor = cursor; _delay = delaySec; _shot = shot;
+        _cursor = cursor; _delay = delaySec; _shot = shot;
         FormBorderStyle = FormBorderStyle.None; TopMost = true; ShowInTaskbar = false; StartPosition = FormStartPosition.Manual;
         Bounds = _vs; BackColor = Color.Black; Cursor = Cursors.Cross; DoubleBuffered = true; KeyPreview = true;
         Font = new Font("Segoe UI", 9.5f);
@@ -87,10 +86,10 @@ public sealed class SelectionOverlay : Form {
     public static PickResult? Pick(CaptureMode mode, bool cursor, int delaySec) {
         // One GDI grab is the frozen backdrop, whatever the screen shows: Screenshot.Capture would wait
         // up to 1.5 s on a black screen, and the overlay would come up late.
-        using var src = new GdiFrameSource(CaptureTarget.FullScreen());
-        var buf = new byte[src.Width * src.Height * 4];
-        src.TryGrab(buf, false);
-        using var shot = Screenshot.FromBgra(buf, src.Width, src.Height);
+        var vs = CaptureTarget.FullScreen();
+        var buf = new byte[vs.Width * vs.Height * 4];
+        using (var src = new GdiFrameSource(vs)) src.TryGrab(buf, false);
+        using var shot = Screenshot.FromBgra(buf, vs.Width, vs.Height);
         using var f = new SelectionOverlay(mode, cursor, delaySec, shot);
         Current = f;
         try { f.ShowDialog(); }
