@@ -51,10 +51,10 @@ static class ApplicationConfiguration
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         Mivozo.Core.CaptureTarget.EnableDpiAwareness();
-        // Mono's X11 keyboard has no X key for VK_ESCAPE in its table, so SendKeys("{ESC}") arrives as
-        // key 0 there; give it XK_Escape.
+        // Mono's X11 keyboard has no X key for VK_ESCAPE and VK_DELETE in its table, so SendKeys("{ESC}")
+        // and ("{DELETE}") arrive as key 0 there; give them XK_Escape and XK_Delete.
         if (typeof(Form).Assembly.GetType("System.Windows.Forms.X11Keyboard")?.GetField("nonchar_vkey_key",
                 System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)?.GetValue(null) is int[] vk)
-            vk[0x1B] = 0xFF1B;
+            (vk[0x1B], vk[0x2E]) = (0xFF1B, 0xFFFF);
     }
 }
