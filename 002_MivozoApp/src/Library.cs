@@ -44,7 +44,10 @@ public static class Library
             g.FillPolygon(Brushes.White, new[] { new Point(w / 2 - 7, h / 2 - 12), new Point(w / 2 - 7, h / 2 + 12), new Point(w / 2 + 13, h / 2) });
             return bmp;
         }
-        using var img = LoadImage(fi.FullName);
+        // A file that is no readable image (empty, cut short, gone since the listing) keeps the bare canvas.
+        Bitmap loaded;
+        try { loaded = LoadImage(fi.FullName); } catch (Exception e) when (e is ArgumentException or IOException) { return bmp; }
+        using var img = loaded;
         var scale = Math.Min((double)w / img.Width, (double)h / img.Height);
         int tw = Math.Max(1, (int)(img.Width * scale)), th = Math.Max(1, (int)(img.Height * scale));
         g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;

@@ -52,7 +52,7 @@ public class AppTests : IDisposable
     }
 
     [Fact]
-    public void Recent_lists_newest_first_within_the_filters_and_LoadImage_leaves_the_file_free()
+    public void Recent_lists_newest_first_within_the_filters_thumbs_survive_a_bad_file_and_LoadImage_leaves_it_free()
     {
         Assert.StartsWith(Root, Library.ImageDir);
         Assert.StartsWith(Root, Library.VideoDir);
@@ -77,6 +77,12 @@ public class AppTests : IDisposable
         Assert.Equal(new[] { "b.JPG", "a.png" }, Names(Library.Recent(10, true, false)));
         Assert.Equal(new[] { "c.mp4" }, Names(Library.Recent(10, false, true)));
         Assert.Equal(new[] { "b.JPG", "c.mp4" }, Names(Library.Recent(2, true, true)));
+
+        // The thumbnail of a picture, and the bare canvas for a file that is no picture.
+        var empty = Path.Combine(Library.ImageDir, "empty.png");
+        File.WriteAllBytes(empty, new byte[0]);
+        using (var th = (Bitmap)Library.Thumb(new FileInfo(a), 40, 30)) Assert.Equal(Color.Red.ToArgb(), th.GetPixel(20, 15).ToArgb());
+        using (var th = (Bitmap)Library.Thumb(new FileInfo(empty), 40, 30)) Assert.Equal(Theme.Canvas.ToArgb(), th.GetPixel(20, 15).ToArgb());
 
         // Linux never locks an open file, so this checks what a lazy load would lose: the pixels.
         using var img = Library.LoadImage(a);
