@@ -313,7 +313,7 @@ API BOOL SetForegroundWindow(Window w)
 {
     Window t;
     if (!w || !X() || !(t = app(w))) return 0;
-    XRaiseWindow(d, t);
+    XRaiseWindow(d, top(t));   /* under a window manager, its frame */
     XSetInputFocus(d, t, RevertToPointerRoot, CurrentTime);
     XSync(d, False);
     return 1;
