@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Text;
 
 namespace Mivozo.Core;
 
-/// <summary>A visible top-level window: its handle, title and on-screen bounds.</summary>
-public sealed record WindowInfo(nint Handle, string Title, Rectangle Bounds);
+/// <summary>A visible top-level window: its handle and on-screen bounds.</summary>
+public sealed record WindowInfo(nint Handle, Rectangle Bounds);
 
 /// <summary>
 /// Top-level windows for click-to-snap, and keeping the app's own windows out of captures.
@@ -24,7 +23,6 @@ public static class WindowFinder
     [DllImport("user32.dll")] private static extern bool EnumWindows(EnumWindowsProc cb, nint data);
     [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint hwnd);
     [DllImport("user32.dll")] private static extern nint GetAncestor(nint hwnd, uint flags);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowTextW(nint hwnd, StringBuilder text, int max);
 
     /// <summary>
     /// Leaves the window out of screen captures (the capture shows what is behind it). Windows
@@ -52,9 +50,7 @@ public static class WindowFinder
                 && !Native.GetWindowRect(h, out r)) return true;
             var bounds = Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom);
             if (bounds.Width <= 0 || bounds.Height <= 0) return true;
-            var title = new StringBuilder(256);
-            GetWindowTextW(h, title, title.Capacity);
-            list.Add(new WindowInfo(h, title.ToString(), bounds));
+            list.Add(new WindowInfo(h, bounds));
             return true;
         }, 0);
         return list;

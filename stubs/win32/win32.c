@@ -342,35 +342,6 @@ API BOOL GetWindowRect(Window w, RECT *r)
     return 1;
 }
 
-/* The title (_NET_WM_NAME in UTF-8, else WM_NAME as Latin-1) as UTF-16; returns its length. */
-API int GetWindowTextW(Window w, uint16_t *buf, int max)
-{
-    Atom t; int f, n = 0; unsigned long len, left; unsigned char *v = NULL;
-    if (!buf || max <= 0) return 0;
-    buf[0] = 0;
-    if (!w || !X()) return 0;
-    Atom utf8 = XInternAtom(d, "UTF8_STRING", False);
-    if (XGetWindowProperty(d, w, XInternAtom(d, "_NET_WM_NAME", False), 0, 1024, False, utf8,
-                           &t, &f, &len, &left, &v) != Success || !v || !len) {
-        if (v) XFree(v);
-        v = NULL;
-        if (XGetWindowProperty(d, w, XA_WM_NAME, 0, 1024, False, AnyPropertyType,
-                               &t, &f, &len, &left, &v) != Success || !v) return 0;
-    }
-    for (const unsigned char *s = v, *e = v + len; s < e && n < max - 1;) {
-        unsigned u = *s++;
-        int k = t != utf8 || u < 0xC0 ? 0 : u < 0xE0 ? 1 : u < 0xF0 ? 2 : 3;
-        if (k) u &= 0x3F >> k;
-        for (; k && s < e && (*s & 0xC0) == 0x80; k--) u = u << 6 | (*s++ & 0x3F);
-        if (u < 0x10000) buf[n++] = (uint16_t)u;
-        else if (n < max - 2) { u -= 0x10000; buf[n++] = 0xD800 | u >> 10; buf[n++] = 0xDC00 | (u & 0x3FF); }
-        else break;
-    }
-    buf[n] = 0;
-    XFree(v);
-    return n;
-}
-
 /* ── accepted, with nothing to do here ─────────────────────────────────────────────────── */
 API BOOL SetProcessDpiAwarenessContext(void *ctx) { return 1; }                   /* X pixels are physical */
 API BOOL SetWindowDisplayAffinity(Window w, unsigned affinity) { return 1; }       /* X has no per-window capture exclusion */

@@ -194,21 +194,20 @@ public class CaptureTests
     {
         using var back = Show(new Rectangle(100, 100, 300, 200), "finder back");
         using var front = Show(new Rectangle(300, 200, 300, 200), "finder front");
-        var mine = WindowFinder.TopLevel().Where(w => w.Title.StartsWith("finder")).ToList();
-        Assert.Equal(new[] { "finder front", "finder back" }, mine.Select(w => w.Title));
+        var mine = WindowFinder.TopLevel().Where(w => w.Bounds == front.Bounds || w.Bounds == back.Bounds).ToList();
         Assert.Equal(new[] { front.Bounds, back.Bounds }, mine.Select(w => w.Bounds));
 
         var overlap = new Point(350, 250);
-        Assert.Equal("finder front", WindowFinder.At(overlap)?.Title);
-        Assert.Equal("finder back", WindowFinder.At(new Point(150, 150))?.Title);
+        Assert.Equal(front.Bounds, WindowFinder.At(overlap)?.Bounds);
+        Assert.Equal(back.Bounds, WindowFinder.At(new Point(150, 150))?.Bounds);
         // A window can ask what lies below itself.
-        Assert.Equal("finder back", WindowFinder.At(overlap, front.Handle)?.Title);
+        Assert.Equal(back.Bounds, WindowFinder.At(overlap, front.Handle)?.Bounds);
 
         back.BringToFront();
         Pump(200);
-        Assert.Equal("finder back", WindowFinder.At(overlap)?.Title);
+        Assert.Equal(back.Bounds, WindowFinder.At(overlap)?.Bounds);
         back.Hide();
         Pump(200);
-        Assert.DoesNotContain(WindowFinder.TopLevel(), w => w.Title == "finder back");
+        Assert.DoesNotContain(WindowFinder.TopLevel(), w => w.Bounds == back.Bounds);
     }
 }
