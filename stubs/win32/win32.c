@@ -9,6 +9,9 @@
 #include <X11/Xutil.h>
 #include <X11/extensions/XTest.h>
 #include <X11/extensions/Xfixes.h>
+#include <X11/XKBlib.h>
+#include <X11/keysym.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -19,13 +22,13 @@ typedef int BOOL;
 typedef struct { int left, top, right, bottom; } RECT;
 typedef struct { int x, y; } POINT;
 
-static Display *d;
+static Display *d, *hd;   /* hd: the hotkeys' connection (below) */
 static Window root;
 static pthread_mutex_t mu = PTHREAD_MUTEX_INITIALIZER;
 static XErrorHandler prev;
 
-/* Errors on our connection (a window gone meanwhile) fail the call instead of ending the process. */
-static int onerr(Display *x, XErrorEvent *e) { return x == d ? 0 : prev ? prev(x, e) : 0; }
+/* Errors on our connections (a window gone meanwhile) fail the call instead of ending the process. */
+static int onerr(Display *x, XErrorEvent *e) { return x == d || x == hd ? 0 : prev ? prev(x, e) : 0; }
 
 static Display *X(void)
 {
@@ -345,8 +348,112 @@ API BOOL GetWindowRect(Window w, RECT *r)
 /* ── accepted, with nothing to do here ─────────────────────────────────────────────────── */
 API BOOL SetProcessDpiAwarenessContext(void *ctx) { return 1; }                   /* X pixels are physical */
 API BOOL SetWindowDisplayAffinity(Window w, unsigned affinity) { return 1; }       /* X has no per-window capture exclusion */
-API BOOL RegisterHotKey(Window w, int id, unsigned mod, unsigned vk) { return 1; }
-API BOOL UnregisterHotKey(Window w, int id) { return 1; }
+
+/* ── hotkeys: passive grabs of the key combination on the root window, on a connection of their
+   own; its listener thread posts WM_HOTKEY to the registering window the way Mono's X11 driver
+   takes a posted message (a ClientMessage of type _SWF_PostMessageAtom, data {hwnd, msg, wParam,
+   lParam}). ─────────────────────────────────────────────────────────────────────────────── */
+typedef struct { Window w; int id; unsigned mod, vk, mask, down; KeyCode key; } Hotkey;
+static Hotkey hks[64];
+static int nhk, grabfailed;
+static pthread_mutex_t hmu = PTHREAD_MUTEX_INITIALIZER;
+static XErrorHandler before;
+
+static int ongrab(Display *x, XErrorEvent *e)
+{
+    if (x != hd) return before ? before(x, e) : 0;
+    grabfailed = 1;   /* BadAccess: another client holds the combination */
+    return 0;
+}
+
+/* Grabs (or ungrabs) the key with the modifiers, also with Caps Lock and Num Lock on; FALSE when
+   another client holds it, and then nothing stays grabbed. */
+static BOOL grab(KeyCode key, unsigned mask, int on)
+{
+    XModifierKeymap *mm = XGetModifierMapping(hd);
+    KeyCode nl = XKeysymToKeycode(hd, XK_Num_Lock);
+    unsigned num = 0;
+    for (int i = 0; nl && i < 8 * mm->max_keypermod; i++)
+        if (mm->modifiermap[i] == nl) num = 1u << (i / mm->max_keypermod);
+    XFreeModifiermap(mm);
+    unsigned extra[] = { 0, LockMask, num, LockMask | num };
+    XSync(hd, False);
+    grabfailed = 0;
+    before = XSetErrorHandler(ongrab);
+    for (int i = 0; i < 4; i++)
+        if (on) XGrabKey(hd, key, mask | extra[i], DefaultRootWindow(hd), True, GrabModeAsync, GrabModeAsync);
+    XSync(hd, False);
+    if (!on || grabfailed)
+        for (int i = 0; i < 4; i++) XUngrabKey(hd, key, mask | extra[i], DefaultRootWindow(hd));
+    XSync(hd, False);
+    XSetErrorHandler(before);
+    return on && !grabfailed;
+}
+
+static void *listen_keys(void *arg)
+{
+    Atom post = XInternAtom(hd, "_SWF_PostMessageAtom", False);
+    struct pollfd p = { ConnectionNumber(hd), POLLIN, 0 };
+    for (;;) {
+        poll(&p, 1, 100);   /* events a registration's XSync has queued are taken within 100 ms */
+        pthread_mutex_lock(&hmu);
+        while (XPending(hd)) {
+            XEvent e;
+            XNextEvent(hd, &e);
+            if (e.type != KeyPress && e.type != KeyRelease) continue;
+            unsigned mods = e.xkey.state & (ShiftMask | ControlMask | Mod1Mask | Mod4Mask);
+            for (int i = 0; i < nhk; i++) {
+                Hotkey *h = &hks[i];
+                if (h->key != e.xkey.keycode) continue;
+                if (e.type == KeyRelease) { h->down = 0; continue; }
+                if (h->mask != mods || (h->down && (h->mod & 0x4000))) continue;   /* MOD_NOREPEAT */
+                h->down = 1;
+                XEvent m = { 0 };
+                m.xclient.type = ClientMessage; m.xclient.window = h->w;
+                m.xclient.message_type = post; m.xclient.format = 32;
+                m.xclient.data.l[0] = (long)h->w; m.xclient.data.l[1] = 0x0312;   /* WM_HOTKEY */
+                m.xclient.data.l[2] = h->id; m.xclient.data.l[3] = (long)(h->vk << 16 | (h->mod & 0xf));
+                XSendEvent(hd, h->w, False, NoEventMask, &m);
+            }
+        }
+        XFlush(hd);
+        pthread_mutex_unlock(&hmu);
+    }
+    return arg;
+}
+
+/* MOD_ALT 1, MOD_CONTROL 2, MOD_SHIFT 4, MOD_WIN 8; the keys are letters and VK_SNAPSHOT (Print).
+   FALSE when this process has the combination already or another X client grabs it. */
+API BOOL RegisterHotKey(Window w, int id, unsigned mod, unsigned vk)
+{
+    KeySym ks = vk >= 'A' && vk <= 'Z' ? XK_a + (vk - 'A') : vk == 0x2C ? XK_Print : NoSymbol;
+    unsigned mask = (mod & 1 ? Mod1Mask : 0) | (mod & 2 ? ControlMask : 0) | (mod & 4 ? ShiftMask : 0) | (mod & 8 ? Mod4Mask : 0);
+    BOOL ok = 0;
+    if (!X()) return 0;
+    pthread_mutex_lock(&hmu);
+    if (!hd && (hd = XOpenDisplay(NULL))) {
+        pthread_t t;
+        XkbSetDetectableAutoRepeat(hd, True, NULL);   /* a held key repeats presses only */
+        pthread_create(&t, NULL, listen_keys, NULL);
+        pthread_detach(t);
+    }
+    KeyCode key = hd && ks != NoSymbol ? XKeysymToKeycode(hd, ks) : 0;
+    ok = key && nhk < (int)(sizeof hks / sizeof *hks);
+    for (int i = 0; ok && i < nhk; i++) ok = !(hks[i].key == key && hks[i].mask == mask);
+    if (ok && (ok = grab(key, mask, 1))) hks[nhk++] = (Hotkey){ w, id, mod, vk, mask, 0, key };
+    pthread_mutex_unlock(&hmu);
+    return ok;
+}
+
+API BOOL UnregisterHotKey(Window w, int id)
+{
+    BOOL found = 0;
+    pthread_mutex_lock(&hmu);
+    for (int i = 0; i < nhk; i++)
+        if (hks[i].w == w && hks[i].id == id) { grab(hks[i].key, hks[i].mask, 0); hks[i--] = hks[--nhk]; found = 1; }
+    pthread_mutex_unlock(&hmu);
+    return found;
+}
 
 /* ── dwmapi: there is no Desktop Window Manager, so every attribute is unavailable ────────── */
 #define DWM_E_COMPOSITIONDISABLED ((int)0x80263001)

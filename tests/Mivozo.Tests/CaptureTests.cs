@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Mivozo.Core;
 using Xunit;
@@ -209,5 +210,54 @@ public class CaptureTests
         back.Hide();
         Pump(200);
         Assert.DoesNotContain(WindowFinder.TopLevel(), w => w.Bounds == back.Bounds);
+    }
+
+    [DllImport("user32.dll")] static extern bool RegisterHotKey(nint h, int id, uint mod, uint vk);
+    [DllImport("user32.dll")] static extern bool UnregisterHotKey(nint h, int id);
+    [DllImport("libX11.so.6")] static extern nint XOpenDisplay(nint name);
+    [DllImport("libX11.so.6")] static extern byte XKeysymToKeycode(nint d, nint keysym);
+    [DllImport("libX11.so.6")] static extern int XSync(nint d, bool discard);
+    [DllImport("libX11.so.6")] static extern int XCloseDisplay(nint d);
+    [DllImport("libXtst.so.6")] static extern int XTestFakeKeyEvent(nint d, uint keycode, bool press, nint delay);
+
+    sealed class HotkeyForm : Form
+    {
+        public readonly List<int> Hotkeys = new();
+        protected override void WndProc(ref Message m)
+        {
+            if (m.Msg == 0x0312) Hotkeys.Add((int)m.WParam);
+            base.WndProc(ref m);
+        }
+    }
+
+    /// <summary>Ctrl+Shift+K pressed and released through XTest, as a user types it.</summary>
+    static void PressCtrlShiftK()
+    {
+        var d = XOpenDisplay(0);
+        var keys = new[] { 0xffe3, 0xffe1, 'k' }.Select(k => (uint)XKeysymToKeycode(d, k)).ToArray();   // Control_L, Shift_L, k
+        foreach (var k in keys) XTestFakeKeyEvent(d, k, true, 0);
+        foreach (var k in keys.Reverse()) XTestFakeKeyEvent(d, k, false, 0);
+        XSync(d, false);
+        XCloseDisplay(d);
+        Pump(400);
+    }
+
+    [Fact]
+    public void A_registered_hotkey_brings_WM_HOTKEY_with_its_id_until_it_is_unregistered()
+    {
+        using var f = new HotkeyForm { StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(50, 50, 200, 100), ShowInTaskbar = false };
+        f.Show();
+        Pump(300);
+        const uint ctrlShift = 0x0002 | 0x0004 | 0x4000;   // MOD_CONTROL | MOD_SHIFT | MOD_NOREPEAT
+        Assert.True(RegisterHotKey(f.Handle, 7, ctrlShift, 'K'));
+        try
+        {
+            Assert.False(RegisterHotKey(f.Handle, 8, ctrlShift, 'K'));
+            PressCtrlShiftK();
+            Assert.Equal(new[] { 7 }, f.Hotkeys);
+        }
+        finally { Assert.True(UnregisterHotKey(f.Handle, 7)); }
+        PressCtrlShiftK();
+        Assert.Equal(new[] { 7 }, f.Hotkeys);
     }
 }
