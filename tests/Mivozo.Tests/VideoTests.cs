@@ -128,6 +128,18 @@ public class VideoTests : IClassFixture<ChangingWindow>, IDisposable
     }
 
     [Fact]
+    public void Recording_with_system_audio_gives_an_aac_track_as_long_as_the_video()
+    {
+        string path = Path.Combine(_dir, "audio.mp4");
+        var r = Record(new RecordOptions(ChangingWindow.Area, path, SystemAudio: true), 2000);
+        Assert.True(r.FramesWritten > 0);
+        var streams = Run("ffprobe", $"-v error -show_entries stream=codec_name,duration -of csv=p=0 \"{path}\"")
+            .Split('\n').Select(l => l.Trim().Split(',')).Where(s => s.Length == 2).ToDictionary(s => s[0], s => double.Parse(s[1], System.Globalization.CultureInfo.InvariantCulture));
+        Assert.Equal(new[] { "aac", "h264" }, streams.Keys.OrderBy(k => k));
+        Assert.InRange(streams["aac"], streams["h264"] - 0.5, streams["h264"] + 0.5);
+    }
+
+    [Fact]
     public void An_area_under_16x16_once_made_even_is_refused()
     {
         Assert.Throws<ArgumentException>(() => new Mp4Recorder(new RecordOptions(new Rectangle(0, 0, 100, 15), Path.Combine(_dir, "a.mp4"))));
