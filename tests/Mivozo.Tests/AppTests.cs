@@ -144,7 +144,7 @@ public class AppTests : IDisposable
     }
 
     [Fact]
-    public void Grab_text_without_the_model_shows_the_download_banner_and_the_reason()
+    public void Grab_text_without_the_model_shows_the_download_banner_and_the_reason() => OcrTests.WithoutWindowsOcr(Path.Combine(Root, "tessdata"), () =>
     {
         OcrService.Models = new OcrModelStore(Path.Combine(Root, "none"));
         OcrService.Reset();
@@ -152,5 +152,5 @@ public class AppTests : IDisposable
         Assert.Null(f.Result);
         Assert.Contains("needs the local OCR model", All(f).OfType<TextBox>().Single().Text);
         Assert.Contains(All(f).OfType<Label>(), l => l.Visible && l.Text.StartsWith("Text recognition needs the local Thai + English model"));
-    }
+    });
 }
