@@ -428,7 +428,6 @@ API BOOL RegisterHotKey(Window w, int id, unsigned mod, unsigned vk)
 {
     KeySym ks = vk >= 'A' && vk <= 'Z' ? XK_a + (vk - 'A') : vk == 0x2C ? XK_Print : NoSymbol;
     unsigned mask = (mod & 1 ? Mod1Mask : 0) | (mod & 2 ? ControlMask : 0) | (mod & 4 ? ShiftMask : 0) | (mod & 8 ? Mod4Mask : 0);
-    BOOL ok = 0;
     if (!X()) return 0;
     pthread_mutex_lock(&hmu);
     if (!hd && (hd = XOpenDisplay(NULL))) {
@@ -438,7 +437,7 @@ API BOOL RegisterHotKey(Window w, int id, unsigned mod, unsigned vk)
         pthread_detach(t);
     }
     KeyCode key = hd && ks != NoSymbol ? XKeysymToKeycode(hd, ks) : 0;
-    ok = key && nhk < (int)(sizeof hks / sizeof *hks);
+    BOOL ok = key && nhk < (int)(sizeof hks / sizeof *hks);
     for (int i = 0; ok && i < nhk; i++) ok = !(hks[i].key == key && hks[i].mask == mask);
     if (ok && (ok = grab(key, mask, 1))) hks[nhk++] = (Hotkey){ w, id, mod, vk, mask, 0, key };
     pthread_mutex_unlock(&hmu);
