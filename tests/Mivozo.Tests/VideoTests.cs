@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Mivozo.Tests;
 
-/// <summary>Recordings read the screen, so they run alone, after the parallel tests.</summary>
+/// <summary>Recordings read the screen, so they run alone.</summary>
 [CollectionDefinition("Video", DisableParallelization = true)]
 public class VideoCollection;
 
