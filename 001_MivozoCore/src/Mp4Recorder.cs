@@ -33,6 +33,7 @@ public sealed class Mp4Recorder : IDisposable
     private int _vStream, _aStream = -1;
 
     private Thread? _captureThread, _encodeThread;
+    private IFrameSource? _src;   // until the capture thread takes it over
     private volatile bool _stop;
     private readonly Stopwatch _clock = new();
     
@@ -72,7 +73,7 @@ public sealed class Mp4Recorder : IDisposable
     public void Start()
     {
         _cpuStart = Process.GetCurrentProcess().TotalProcessorTime;
-        var src = EngineFactory.Create(_o.Engine, _area, _o.Cursor, out _engineUsed, _o.Window);
+        var src = _src = EngineFactory.Create(_o.Engine, _area, _o.Cursor, out _engineUsed, _o.Window);
         MediaFactory.MFStartup(false).CheckError();
 
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_o.OutputPath))!);
@@ -351,9 +352,9 @@ public sealed class Mp4Recorder : IDisposable
         if (!drained) _stalled = true;
         double elapsed = _clock.Elapsed.TotalSeconds;
 
-        bool ok = true;
-        // Audio is padded and the file finalized only if the encoder thread ended. Otherwise
-        // WriteSample may still be running.
+        bool ok = drained;
+        // Audio is padded, the file finalized and the writer released only if the encoder thread
+        // ended. Otherwise WriteSample may still be running.
         if (drained)
         {
             lock (_aLock)
@@ -386,7 +387,15 @@ public sealed class Mp4Recorder : IDisposable
     public void Dispose()
     {
         if (_disposed) return; _disposed = true;
+        // Disposed without Stop, the timers and threads are stopped first; a frame source that
+        // Start built but handed to no capture thread is released here.
+        _stop = true;
+        _watchdog?.Dispose(); _silenceTimer?.Dispose();
         _loop?.Dispose();
+        if (_captureThread is null) _src?.Dispose();
+        _captureThread?.Join(3000);
+        // An encoder thread that is still writing keeps the writer, as in Stop.
+        if (_encodeThread?.Join(10_000) == false) return;
         _writer?.Dispose();
         MediaFactory.MFShutdown();
     }

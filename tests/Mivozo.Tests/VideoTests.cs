@@ -140,6 +140,16 @@ public class VideoTests : IClassFixture<ChangingWindow>, IDisposable
     }
 
     [Fact]
+    public void Disposing_a_recorder_without_Stop_ends_its_capture()
+    {
+        var rec = new Mp4Recorder(new RecordOptions(ChangingWindow.Area, Path.Combine(_dir, "disposed.mp4")));
+        rec.Start();
+        Thread.Sleep(500);
+        rec.Dispose();
+        Assert.False(rec.IsRunning);
+    }
+
+    [Fact]
     public void An_area_under_16x16_once_made_even_is_refused()
     {
         Assert.Throws<ArgumentException>(() => new Mp4Recorder(new RecordOptions(new Rectangle(0, 0, 100, 15), Path.Combine(_dir, "a.mp4"))));
