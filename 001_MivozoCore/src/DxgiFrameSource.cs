@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
@@ -14,6 +15,7 @@ namespace Mivozo.Core;
 public sealed class DxgiFrameSource : IFrameSource
 {
     private readonly Rectangle _crop;          // area in output-local coordinates
+    private readonly Point _origin;            // area's top-left in desktop coordinates, for the cursor
     private readonly ID3D11Device _dev;
     private readonly ID3D11DeviceContext _ctx;
     private readonly IDXGIOutputDuplication _dup;
@@ -26,6 +28,7 @@ public sealed class DxgiFrameSource : IFrameSource
 
     public DxgiFrameSource(Rectangle screenRect)
     {
+        _origin = screenRect.Location;
         using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
         // Only the first adapter and its first output are ever used.
         factory.EnumAdapters1(0, out var adapter).CheckError();
@@ -52,7 +55,10 @@ public sealed class DxgiFrameSource : IFrameSource
                     new[] { FeatureLevel.Level_11_0 }, out _dev, out _ctx).CheckError();
 
                 using var output1 = output.QueryInterface<IDXGIOutput1>();
-                _dup = output1.DuplicateOutput(_dev);
+                // A refused duplication releases the device, since the factory goes on to the next
+                // engine.
+                try { _dup = output1.DuplicateOutput(_dev); }
+                catch { _ctx.Dispose(); _dev.Dispose(); throw; }
             }
         }
 
@@ -76,7 +82,7 @@ public sealed class DxgiFrameSource : IFrameSource
         if (hr.Failure)
         {
             if (hr == ResultCode.WaitTimeout)
-                return _haveFrame && CopyOut(dest);   // static screen: last frame is still right
+                return _haveFrame && CopyOut(dest, includeCursor);   // static screen: last frame is still right
             hr.CheckError();                          // DeviceRemoved/AccessLost
         }
 
@@ -94,10 +100,10 @@ public sealed class DxgiFrameSource : IFrameSource
             _dup.ReleaseFrame();
         }
 
-        return CopyOut(dest);
+        return CopyOut(dest, includeCursor);
     }
 
-    private bool CopyOut(byte[] dest)
+    private bool CopyOut(byte[] dest, bool includeCursor)
     {
         var map = _ctx.Map(_staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         try
@@ -115,7 +121,26 @@ public sealed class DxgiFrameSource : IFrameSource
         {
             _ctx.Unmap(_staging, 0);
         }
+        // Duplicated frames hold no pointer, so the cursor is drawn over the crop as GDI draws it.
+        if (includeCursor) DrawCursor(dest);
         return true;
+    }
+
+    private void DrawCursor(byte[] dest)
+    {
+        var gch = GCHandle.Alloc(dest, GCHandleType.Pinned);
+        try
+        {
+            using var bmp = new Bitmap(_crop.Width, _crop.Height, _crop.Width * 4, PixelFormat.Format32bppRgb, gch.AddrOfPinnedObject());
+            using var g = Graphics.FromImage(bmp);
+            var dc = g.GetHdc();
+            try { GdiFrameSource.DrawCursor(dc, _origin.X, _origin.Y); }
+            finally { g.ReleaseHdc(dc); }
+        }
+        finally
+        {
+            gch.Free();
+        }
     }
 
     public void Dispose()
