@@ -96,13 +96,11 @@ public sealed class ScrollStitcher
                 _canvasEndY = _h - bot;
             }
         }
-        // Checked before appending so the canvas never grows past MaxHeight; Run then treats this
-        // End like a still view.
-        if (_rows.Count + shift > MaxHeight) return StitchResult.End;
-        // Rows from _canvasEndY - shift up to the footer are new — append them.
+        // Rows from _canvasEndY - shift up to the footer are new — append them, but only up to
+        // MaxHeight, so the canvas never grows past it and Run stops on "max height".
         int from = Math.Max(0, _canvasEndY - shift);
         int to = _h - bot;
-        for (int y = from; y < to; y++) _rows.Add(Row(frame, y));
+        for (int y = from; y < to && _rows.Count < MaxHeight; y++) _rows.Add(Row(frame, y));
         // Equals to except when from lies past the footer line, so later shifts are measured from
         // the current canvas end.
         _canvasEndY = Math.Max(from, to);

@@ -62,8 +62,8 @@ public class ScrollStitcherTests
         Assert.Equal(StitchResult.End, st.Add(View(0)));
         Assert.Equal(StitchResult.NoMatch, st.Add(View(5000)));
         Assert.Equal(StitchResult.Appended, st.Add(View(40)));
-        Assert.Equal(StitchResult.End, st.Add(View(80)));
-        Assert.Equal(H + 40, st.Height);
+        Assert.Equal(StitchResult.Appended, st.Add(View(80)));
+        Assert.Equal(H + 50, st.Height);
     }
 }
 
