@@ -197,8 +197,9 @@ public sealed class MainForm : Form
 
     private async Task CheckUpdates(bool interactive)
     {
-        // An update found earlier is shown directly without checking again.
-        if (Updater.Available is { } cached) { UpdateForm.ShowFor(cached, this); return; }
+        // An update found earlier is shown directly without checking again; like a fresh find, it
+        // gets no owner while the form is hidden.
+        if (Updater.Available is { } cached) { UpdateForm.ShowFor(cached, Visible ? this : null); return; }
         _upd.Text = "Checking…";
         var (info, err) = await Updater.CheckAsync();
         // When the form is hidden, the dialog gets no owner so it is not tied to an invisible
