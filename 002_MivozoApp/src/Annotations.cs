@@ -118,7 +118,7 @@ public sealed record StepAnn(Point Center, int Number, Color Color) : Annotation
         // Marker is a fixed 28 px circle regardless of number width, matching Bounds.
         using (var b = new SolidBrush(Color)) g.FillEllipse(b, Center.X - 14, Center.Y - 14, 28, 28);
         using var font = new Font("Segoe UI", 15, FontStyle.Bold, GraphicsUnit.Pixel);
-        var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
         g.DrawString(Number.ToString(), font, Brushes.White, new RectangleF(Center.X - 14, Center.Y - 14, 28, 28), sf);
     }
     public override Annotation Translate(int dx, int dy) => this with { Center = new Point(Center.X + dx, Center.Y + dy) };
