@@ -854,7 +854,7 @@ internal static class SelfTests
         // On success the process restarts and this method never returns.
         var task = form.StartUpdateAsync();
         // Pump messages while the download runs; the restart kills us on
-        // success. Reaching the deadline means nothing happened → fail loudly.
+        // success. Ending the task or reaching the deadline without it → fail loudly.
         var sw = System.Diagnostics.Stopwatch.StartNew();
         while (sw.Elapsed < TimeSpan.FromMinutes(3))
         {
@@ -862,10 +862,11 @@ internal static class SelfTests
             Thread.Sleep(30);
             // Once the task finishes, keep pumping for a while to give the restart a chance to end
             // the process.
-            if (task.IsCompleted) Pump(5000); // give the restart a chance to happen
+            if (task.IsCompleted) { Pump(5000); break; } // give the restart a chance to happen
         }
         // Reaching this line always reports a failure, because a successful update never gets
         // here.
-        return Report("update: apply", false, "still running after download — restart did not happen");
+        return Report("update: apply", false, task.IsFaulted ? task.Exception!.GetBaseException().Message
+            : task.IsCompleted ? "update ended without a restart" : "still downloading after 3 minutes");
     }
 }
