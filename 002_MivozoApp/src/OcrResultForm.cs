@@ -144,6 +144,8 @@ public sealed class OcrResultForm : Form {
             // skipped.
             if (cts.IsCancellationRequested || IsDisposed) return;
             BeginInvoke(() => {
+                // A Run started while this callback was queued has cancelled it.
+                if (cts.IsCancellationRequested) return;
                 if (t.IsFaulted) {
                     var msg = t.Exception.GetBaseException().Message;
                     _text.Text = msg; _text.ForeColor = Theme.Record;
