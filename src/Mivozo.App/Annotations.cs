@@ -22,7 +22,7 @@ public abstract record Annotation
 
 public sealed record StrokeAnn(IReadOnlyList<Point> Points, Color Color, float Width, bool Highlighter = false) : Annotation
 {
-    public override void Draw(Graphics g, Bitmap a)
+    public override void Draw(Graphics g, Bitmap baseImage)
     {
         if (Points.Count == 0) return;
         // Highlighter uses alpha 90 of 255, so overlapping strokes show the image beneath.
@@ -58,7 +58,7 @@ public sealed record ShapeAnn(ShapeKind Kind, Point A, Point B, Color Color, flo
     /// Box normalizes the corners, so dragging in any direction gives a non-negative size.
     /// </summary>
     public Rectangle Box => Rectangle.FromLTRB(Math.Min(A.X, B.X), Math.Min(A.Y, B.Y), Math.Max(A.X, B.X), Math.Max(A.Y, B.Y));
-    public override void Draw(Graphics g, Bitmap a)
+    public override void Draw(Graphics g, Bitmap baseImage)
     {
         using var pen = MakePen(Color, Width);
         switch (Kind)
@@ -87,7 +87,7 @@ public sealed record ShapeAnn(ShapeKind Kind, Point A, Point B, Color Color, flo
 
 public sealed record TextAnn(Point At, string Text, Color Color, float Size) : Annotation
 {
-    public override void Draw(Graphics g, Bitmap a)
+    public override void Draw(Graphics g, Bitmap baseImage)
     {
         using var font = new Font("Segoe UI", Size, FontStyle.Bold, GraphicsUnit.Pixel);
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
@@ -112,7 +112,7 @@ public sealed record TextAnn(Point At, string Text, Color Color, float Size) : A
 
 public sealed record StepAnn(Point Center, int Number, Color Color) : Annotation
 {
-    public override void Draw(Graphics g, Bitmap a)
+    public override void Draw(Graphics g, Bitmap baseImage)
     {
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         // Marker is a fixed 28 px circle regardless of number width, matching Bounds.
@@ -132,20 +132,20 @@ public sealed record PixelateAnn(Rectangle Area, int Block) : Annotation
     /// under it, so what lies beneath can't be read; cells at the area's right and bottom edges may
     /// be smaller.
     /// </summary>
-    public override void Draw(Graphics g, Bitmap a)
+    public override void Draw(Graphics g, Bitmap baseImage)
     {
-        var r = Rectangle.Intersect(Area, new Rectangle(Point.Empty, a.Size));
+        var r = Rectangle.Intersect(Area, new Rectangle(Point.Empty, baseImage.Size));
         if (r.Width <= 0 || r.Height <= 0 || Block < 1) return;
         var px = new int[r.Width * r.Height];
         // The whole image is locked and only the area's rows are read: libgdiplus writes a locked
         // part back to the image's origin on unlock, even read-only.
-        var d = a.LockBits(new Rectangle(Point.Empty, a.Size), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        var d = baseImage.LockBits(new Rectangle(Point.Empty, baseImage.Size), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         try
         {
             for (int y = 0; y < r.Height; y++)
                 System.Runtime.InteropServices.Marshal.Copy(d.Scan0 + (r.Y + y) * d.Stride + r.X * 4, px, y * r.Width, r.Width);
         }
-        finally { a.UnlockBits(d); }
+        finally { baseImage.UnlockBits(d); }
         // Cells are filled edge to edge, so smoothing left on by an earlier annotation would blur
         // their seams; it is restored afterwards.
         var smoothing = g.SmoothingMode;
