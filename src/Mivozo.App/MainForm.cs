@@ -216,13 +216,12 @@ public sealed class MainForm : Form
     private void SyncUi()
     {
         foreach (var t in _tabs) t.Selected = t.Mode == _s.Mode;
-        // Despite the name, this flag is true only for the All-in-One and Video modes, the ones
-        // that can record audio.
-        var isImg = _s.Mode is CaptureMode.AllInOne or CaptureMode.Video;
+        // Only the All-in-One and Video modes can record audio.
+        var canRecordAudio = _s.Mode is CaptureMode.AllInOne or CaptureMode.Video;
         _tCursor.Value = _s.Cursor ? "On" : "Off"; _tCursor.On = _s.Cursor;
-        _tAudio.Enabled = isImg;
-        _tAudio.Value = !isImg ? "Video only" : _s.Audio ? "On" : "Off";
-        _tAudio.On = isImg && _s.Audio;
+        _tAudio.Enabled = canRecordAudio;
+        _tAudio.Value = !canRecordAudio ? "Video only" : _s.Audio ? "On" : "Off";
+        _tAudio.On = canRecordAudio && _s.Audio;
         _tAudio.Visible = _s.Mode != CaptureMode.Text;
         _tOcr.Visible = _s.Mode == CaptureMode.Text;
         _tOcr.Value = _s.OcrDevice == OcrDevice.Auto ? "Auto (NPU→GPU→CPU)" : _s.OcrDevice.ToString().ToUpperInvariant();
