@@ -52,7 +52,7 @@ public sealed class MainForm : Form
             Dock = DockStyle.Left, Width = 176, FlowDirection = FlowDirection.TopDown,
             WrapContents = false, BackColor = Theme.Dark, Padding = new Padding(0, 14, 0, 0)
         };
-        (CaptureMode, string, string)[] tabDefs =
+        (CaptureMode Mode, string Glyph, string Text)[] tabDefs =
         {
             (CaptureMode.AllInOne, "◎", "All-in-One"), (CaptureMode.Image, "▣", "Image"),
             (CaptureMode.Video, "●", "Video"), (CaptureMode.Scroll, "⇕", "Scrolling"),
@@ -60,7 +60,7 @@ public sealed class MainForm : Form
         };
         // Each tab click stores the mode, refreshes the UI, then saves; the Capture button always
         // follows _s.Mode through SyncUi.
-        _tabs = tabDefs.Select(x => new ModeTab(x.Item1, x.Item2, x.Item3)).ToArray();
+        _tabs = tabDefs.Select(x => new ModeTab(x.Mode, x.Glyph, x.Text)).ToArray();
         foreach (var t in _tabs)
         {
             t.Margin = new Padding(0, 0, 0, 2);

@@ -52,7 +52,7 @@ public static class EngineFactory
                 // A window target goes straight to WGC, with no per-monitor split.
                 if (window != default) return WgcFrameSource.ForWindow(window, cursor);
 
-                var parts = new List<(IFrameSource, Rectangle)>();
+                var parts = new List<(IFrameSource Src, Rectangle Screen)>();
                 try
                 {
                     foreach (var m in Monitors.All())
@@ -65,7 +65,7 @@ public static class EngineFactory
                     }
                     if (parts.Count == 0) throw new InvalidOperationException("Area is outside every monitor.");
                     // An area lying wholly on one monitor needs no composite.
-                    if (parts.Count == 1 && parts[0].Item2 == rect) return parts[0].Item1;
+                    if (parts.Count == 1 && parts[0].Screen == rect) return parts[0].Src;
                     return new CompositeFrameSource(rect, parts);
                 }
                 catch
