@@ -254,23 +254,22 @@ public sealed class MainForm : Form
         // PrintScreen is tried first with no modifiers; if another program already owns it,
         // registration fails and the Ctrl+Shift+S fallback below takes the same HK_MAIN id, so
         // WndProc treats both the same way.
-        var res = RegisterHotKey(Handle, HK_MAIN, MOD_NOREPEAT, 0x2C); // VK_SNAPSHOT (PrintScreen)
-        if (res)
+        if (RegisterHotKey(Handle, HK_MAIN, MOD_NOREPEAT, (uint)Keys.PrintScreen))
         {
             _mainHotkey = "PrintScreen";
         }
         else
         {
-            RegisterHotKey(Handle, HK_MAIN, MOD_CTRL | MOD_SHIFT | MOD_NOREPEAT, 0x53 /*S*/);
+            RegisterHotKey(Handle, HK_MAIN, MOD_CTRL | MOD_SHIFT | MOD_NOREPEAT, (uint)Keys.S);
             // Removing the handler before adding it keeps a single subscription if the handle is
             // ever recreated and this method runs again.
             _prtscRetry.Tick -= RetryPrintScreen;
             _prtscRetry.Tick += RetryPrintScreen;
             _prtscRetry.Start();
         }
-        RegisterHotKey(Handle, HK_SCROLL, MOD_CTRL | MOD_SHIFT | MOD_NOREPEAT, 0x4C /*L*/);
-        RegisterHotKey(Handle, HK_RECORD, MOD_CTRL | MOD_SHIFT | MOD_NOREPEAT, 0x52 /*R*/);
-        RegisterHotKey(Handle, HK_TEXT, MOD_CTRL | MOD_SHIFT | MOD_NOREPEAT, 0x54 /*T*/);
+        RegisterHotKey(Handle, HK_SCROLL, MOD_CTRL | MOD_SHIFT | MOD_NOREPEAT, (uint)Keys.L);
+        RegisterHotKey(Handle, HK_RECORD, MOD_CTRL | MOD_SHIFT | MOD_NOREPEAT, (uint)Keys.R);
+        RegisterHotKey(Handle, HK_TEXT, MOD_CTRL | MOD_SHIFT | MOD_NOREPEAT, (uint)Keys.T);
         UpdateHotkeyLabels();
     }
 
@@ -279,7 +278,7 @@ public sealed class MainForm : Form
         // The retry registers PrintScreen under its own id HK_PRTSC rather than HK_MAIN, so
         // Ctrl+Shift+S stays registered too and both keys then start a capture. Until registration
         // succeeds, it tries again every 5 seconds.
-        if (!IsHandleCreated || !RegisterHotKey(Handle, HK_PRTSC, MOD_NOREPEAT, 0x2C)) return;
+        if (!IsHandleCreated || !RegisterHotKey(Handle, HK_PRTSC, MOD_NOREPEAT, (uint)Keys.PrintScreen)) return;
         _prtscRetry.Stop();
         _mainHotkey = "PrintScreen";
         UpdateHotkeyLabels();

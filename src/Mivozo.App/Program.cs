@@ -55,6 +55,6 @@ static class ApplicationConfiguration
         // arrives as key 0 and "{DELETE}" as '.' there; give them XK_Escape and XK_Delete.
         if (typeof(Form).Assembly.GetType("System.Windows.Forms.X11Keyboard")?.GetField("nonchar_vkey_key",
                 System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)?.GetValue(null) is int[] vk)
-            (vk[0x1B], vk[0x2E]) = (0xFF1B, 0xFFFF);
+            (vk[(int)Keys.Escape], vk[(int)Keys.Delete]) = (0xFF1B, 0xFFFF);
     }
 }
