@@ -409,7 +409,7 @@ public sealed class MainForm : Form
         // stored and rethrown here on the UI thread, where Guarded shows it.
         var w = Task.Run(() =>
         {
-            try { res = ScrollCapture.Run(p.Area, new ScrollOptions(80, 3, 120, 1200, default), new Progress<string>(hud.Report), cts.Token); }
+            try { res = ScrollCapture.Run(p.Area, new ScrollOptions(), new Progress<string>(hud.Report), cts.Token); }
             catch (Exception e) { err = e; }
         });
         while (!w.IsCompleted) { Application.DoEvents(); Thread.Sleep(15); }
@@ -425,9 +425,9 @@ public sealed class MainForm : Form
     {
         Directory.CreateDirectory(_videoDir);
         var path = Path.Combine(_videoDir, $"record-{DateTime.Now:yyyyMMdd-HHmmss}.mp4");
-        // These options record at 30 fps and 6,000,000 bit/s; system audio follows the saved
-        // setting. The remaining arguments are passed as they stand.
-        using var rec = new Mp4Recorder(new RecordOptions(p.Area, path, 30, 6_000_000, p.Cursor, _s.Audio, default, 0, true, 8));
+        // Records at RecordOptions' defaults (30 fps, 6,000,000 bit/s); the cursor follows the pick
+        // and system audio the saved setting.
+        using var rec = new Mp4Recorder(new RecordOptions(p.Area, path, Cursor: p.Cursor, SystemAudio: _s.Audio));
         using var bar = new RecordBar(p.Area);
         rec.Start();
         bar.Show();

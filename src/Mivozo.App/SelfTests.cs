@@ -108,8 +108,8 @@ internal static class SelfTests
                 // Enum.Parse runs inside the try, so an unknown ZAC_ENGINE name is reported as a
                 // scroll EXCEPTION rather than crashing the run. Without the variable, "Auto" is
                 // used.
-                res = ScrollCapture.Run(area, new ScrollOptions(80, 3, 120, 1200,
-                    Enum.Parse<EngineKind>(Environment.GetEnvironmentVariable("ZAC_ENGINE") ?? "Auto")), null, default);
+                res = ScrollCapture.Run(area, new ScrollOptions(
+                    Engine: Enum.Parse<EngineKind>(Environment.GetEnvironmentVariable("ZAC_ENGINE") ?? "Auto")));
             }
             catch (Exception e) { err = e; }
         });
