@@ -27,8 +27,8 @@ public sealed class RecordBar : Form {
         Controls.Add(_lbl);
         _lbl.Text = "● 00:00";
 
-        // The bar only raises Tick every 250 ms; the owner decides what elapsed time and q to show
-        // via SetElapsed.
+        // The bar only raises Tick every 250 ms; the owner decides what elapsed time and queue depth
+        // to show via SetElapsed.
         _t.Tick += (_, _) => Tick?.Invoke();
         _t.Start();
         Load += (_, _) => Core.WindowFinder.ExcludeFromCapture(Handle);
@@ -36,9 +36,9 @@ public sealed class RecordBar : Form {
         // Esc works only when the bar has focus, since it shows without activation.
         KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) StopRequested = true; };
     }
-    public void SetElapsed(double s, int q) =>
-        _lbl.Text = $"● {(int)(s / 60):00}:{(int)s % 60:00}" + (q >= 6 ? " !" : "");
+    public void SetElapsed(double seconds, int queueDepth) =>
+        _lbl.Text = $"● {(int)(seconds / 60):00}:{(int)seconds % 60:00}" + (queueDepth >= 6 ? " !" : "");
     public void SetStopping() => _lbl.Text = "saving…";
     protected override bool ShowWithoutActivation => true;
-    protected override void Dispose(bool d) { if (d) _t.Dispose(); base.Dispose(d); }
+    protected override void Dispose(bool disposing) { if (disposing) _t.Dispose(); base.Dispose(disposing); }
 }

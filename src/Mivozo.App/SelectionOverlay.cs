@@ -251,5 +251,5 @@ public sealed class SelectionOverlay : Form {
         TextRenderer.DrawText(g, text, Font, r, Theme.Text, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
     }
 
-    protected override void Dispose(bool d) { if (d) _dim.Dispose(); base.Dispose(d); }
+    protected override void Dispose(bool disposing) { if (disposing) _dim.Dispose(); base.Dispose(disposing); }
 }
