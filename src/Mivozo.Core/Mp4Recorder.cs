@@ -180,9 +180,9 @@ public sealed class Mp4Recorder : IDisposable
                     // With no free buffer the encoder is behind, so this frame is counted as
                     // dropped rather than allocating more memory. The wait still runs so the loop
                     // keeps to the frame-rate cadence.
-                    if (!_free!.TryDequeue(out var copier)) { _dropped++; _dropped += gov.WaitForNext(); continue; }
+                    if (!_free!.TryDequeue(out var buffer)) { _dropped++; _dropped += gov.WaitForNext(); continue; }
                     bool grabbed = false;
-                    try { grabbed = src.TryGrab(copier, _o.Cursor); errs = 0; }
+                    try { grabbed = src.TryGrab(buffer, _o.Cursor); errs = 0; }
                     catch (Exception ex) when (ex is SharpGen.Runtime.SharpGenException or COMException)
                     {
                         // Transient device errors such as access loss recreate the frame source.
@@ -197,7 +197,7 @@ public sealed class Mp4Recorder : IDisposable
                         // Blank frames are discarded only during the first 1.5 s, while the source
                         // may still be warming up. After one non-blank frame or after 1.5 s, this
                         // check no longer runs.
-                        if (Screenshot.IsBlank(copier) && _clock.ElapsedMilliseconds < 1500) grabbed = false;
+                        if (Screenshot.IsBlank(buffer) && _clock.ElapsedMilliseconds < 1500) grabbed = false;
                         else blackChecked = true;
                     }
                     if (grabbed)
@@ -210,10 +210,10 @@ public sealed class Mp4Recorder : IDisposable
                         // TryAdd never blocks. When the bounded queue is full, the buffer goes
                         // back to the pool and the frame counts as dropped, so capture timing is
                         // never held up by the encoder.
-                        if (_queue!.TryAdd(new Frame(copier, ts, frameDur))) { prevTs = ts; Interlocked.Increment(ref _frames); }
-                        else { _free!.Enqueue(copier); _dropped++; }
+                        if (_queue!.TryAdd(new Frame(buffer, ts, frameDur))) { prevTs = ts; Interlocked.Increment(ref _frames); }
+                        else { _free!.Enqueue(buffer); _dropped++; }
                     }
-                    else _free!.Enqueue(copier);
+                    else _free!.Enqueue(buffer);
                     _dropped += gov.WaitForNext();
                 }
             }
@@ -406,5 +406,5 @@ public sealed class Mp4Recorder : IDisposable
     /// </summary>
     private static ulong Pack(int hi, int lo) => ((ulong)(uint)hi << 32) | (uint)lo;
 
-    private void DoFinalize() { lock (_lock) { var w = _writer; if (w is null) return; w.Finalize(); } }
+    private void DoFinalize() { lock (_lock) _writer?.Finalize(); }
 }

@@ -72,14 +72,14 @@ public sealed class ScrollStitcher
         for (int s = 1; s <= scrolled - need && shift < 0; s++)
         {
             int rows = scrolled - s, ok = 0;
-            // With rows = 300, need1 = 294, so up to 6 rows may differ.
-            int need1 = (int)(rows * 0.98);              // max. 2% differing rows (animations, in-place lists)
+            // With rows = 300, mustMatch = 294, so up to 6 rows may differ.
+            int mustMatch = (int)(rows * 0.98);          // max. 2% differing rows (animations, in-place lists)
             for (int t = 0; t < rows; t++)
             {
                 if (Same(h, top + t, _prevHash!, top + s + t)) ok++;
-                else if (t - ok > rows - need1) break;   // early termination: 2% budget used up
+                else if (t - ok > rows - mustMatch) break; // early termination: 2% budget used up
             }
-            if (ok >= need1) shift = s;
+            if (ok >= mustMatch) shift = s;
         }
         if (shift < 0) return StitchResult.NoMatch;
 
