@@ -36,9 +36,9 @@ internal static class SelfTests
         protected override void OnPaint(PaintEventArgs e) => DrawPage(e.Graphics, ViewH, Offset, Total);
     }
 
-    public static int Run(string which, string[] a)
+    public static int Run(string which, string[] args)
     {
-        var dir = a.Length > 0 ? a[0] : Path.Combine(Path.GetTempPath(), "mivozo-selftest");
+        var dir = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "mivozo-selftest");
         Directory.CreateDirectory(dir);
         int fails = 0;
         if (which is "scroll" or "all") fails += Scroll(dir);
@@ -71,7 +71,7 @@ internal static class SelfTests
             // % binds tighter than +, so each channel stays in a fixed band: red 40..239, green
             // 60..239, blue 80..249. This keeps neighbouring rows visibly different for the
             // stitcher.
-            using var swatch = new System.Drawing.SolidBrush(Color.FromArgb(40 + row * 53 % 200, 60 + row * 97 % 180, 80 + row * 31 % 170));
+            using var swatch = new SolidBrush(Color.FromArgb(40 + row * 53 % 200, 60 + row * 97 % 180, 80 + row * 31 % 170));
             g.FillRectangle(swatch, 0, y, 14, 26);
             g.DrawString($"Row {row:0000}  {new string((char)('a' + row % 26), 6 + row % 17)}  #{row * 7919 % 10007}",
                 font, Brushes.Black, 24f, y + 4);
@@ -359,7 +359,7 @@ internal static class SelfTests
             g.Clear(Color.White);
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
             // A dark band behind the last line.
-            using (var band = new System.Drawing.SolidBrush(Color.FromArgb(30, 60, 90)))
+            using (var band = new SolidBrush(Color.FromArgb(30, 60, 90)))
                 g.FillRectangle(band, 0, 200, 900, 100);
             // Baselines for the four lines in order. The last one (230) falls inside the dark band
             // at y 200-300, so white text appears on dark.
@@ -368,7 +368,7 @@ internal static class SelfTests
             {
                 var (text, font, size, color) = OcrSample[i];
                 using var f = new Font(font, size);
-                using var b = new System.Drawing.SolidBrush(color);
+                using var b = new SolidBrush(color);
                 g.DrawString(text, f, b, 20, ys[i]);
             }
         }
@@ -736,20 +736,20 @@ internal static class SelfTests
         }
 
         // ---- Image-only mode: minimal toolbar ----
-        var names7 = "";
+        var imageOnlyNames = "";
         r = RunOverlayWith(() =>
         {
             Drag(300, 300, 800, 600);             // selection 300,300 500x300
             WaitFor(() => SelectionOverlay.Current?.ButtonScreenRects().Count > 0);
-            names7 = string.Join(",", SelectionOverlay.Current!.ButtonScreenRects().Select(b => b.Name));
+            imageOnlyNames = string.Join(",", SelectionOverlay.Current!.ButtonScreenRects().Select(b => b.Name));
             // In Image-only mode V must not switch to video; the action must stay Image.
             SendKeys.SendWait("v");               // shown + ignored
             Thread.Sleep(100);
             SendKeys.SendWait("{ENTER}");
         }, CaptureMode.Image);
         fails += Report("overlay Image-only mode",
-            r?.Action == CaptureAction.Image && !names7.Contains("Video") && !names7.Contains("Scroll"),
-            $"action={r?.Action} buttons=[{names7}]");
+            r?.Action == CaptureAction.Image && !imageOnlyNames.Contains("Video") && !imageOnlyNames.Contains("Scroll"),
+            $"action={r?.Action} buttons=[{imageOnlyNames}]");
 
         // ---- cancel ------------------------------------------------------
         var cancel = RunOverlayWith(() =>
@@ -789,7 +789,7 @@ internal static class SelfTests
             // Proof the app's actual UI can render.
             using (var shot = Screenshot.Capture(
                 Rectangle.Intersect(main.Bounds, CaptureTarget.FullScreen()), false, EngineKind.Gdi, out _))
-                Mivozo.Core.Screenshot.SaveBitmap(shot, Path.Combine(dir, "main_ui.png"));
+                Screenshot.SaveBitmap(shot, Path.Combine(dir, "main_ui.png"));
 
             var editorsBefore = Application.OpenForms.OfType<EditorForm>().Count();
             var t = Task.Run(() =>
@@ -862,7 +862,7 @@ internal static class SelfTests
             Thread.Sleep(30);
             // Once the task finishes, keep pumping for a while to give the restart a chance to end
             // the process.
-            if (task.IsCompleted) { Pump(5000); break; } // give the restart a chance to happen
+            if (task.IsCompleted) { Pump(5000); break; }
         }
         // Reaching this line always reports a failure, because a successful update never gets
         // here.
