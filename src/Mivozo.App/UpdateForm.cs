@@ -1,6 +1,5 @@
 using System.Reflection;
 using Velopack;
-using Velopack.Sources;
 
 namespace Mivozo.App;
 
