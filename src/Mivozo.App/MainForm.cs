@@ -532,7 +532,7 @@ public sealed class MainForm : Form
         var p = SelectedPath(); if (p is null) return;
         // The file is deleted only after an explicit Yes. A failed delete is reported, and the
         // list is refreshed either way.
-        if (MessageBox.Show("Delete " + System.IO.Path.GetFileName(p) + "?", "Mivozo", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+        if (MessageBox.Show("Delete " + Path.GetFileName(p) + "?", "Mivozo", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
         try { File.Delete(p); } catch (Exception ex) { MessageBox.Show(ex.Message); }
         RefreshLibrary();
     }

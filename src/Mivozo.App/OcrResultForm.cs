@@ -35,7 +35,7 @@ public sealed class OcrResultForm : Form {
         Text = "Grab Text – Mivozo";
         Width = 860; Height = 560; MinimumSize = new(560, 380);
         StartPosition = FormStartPosition.CenterScreen;
-        BackColor = Theme.Dark;                         // the app's dark navy
+        BackColor = Theme.Dark;                         // the app's dark background
         ForeColor = Theme.Text;
         Font = new Font("Segoe UI", 9.5f);
         KeyPreview = true;
@@ -137,8 +137,7 @@ public sealed class OcrResultForm : Form {
         var cts = _cts = new CancellationTokenSource();
         _text.Text = "Reading text…"; _text.ForeColor = Theme.Muted;
         _info.Text = "Starting the OCR engine…";
-        var img = _img;
-        Running = Task.Run(() => OcrService.Recognize(img, cts.Token), cts.Token).ContinueWith(t => {
+        Running = Task.Run(() => OcrService.Recognize(_img, cts.Token), cts.Token).ContinueWith(t => {
             // Runs on the thread pool, so UI changes go through BeginInvoke; a disposed form is
             // skipped.
             if (cts.IsCancellationRequested || IsDisposed) return;
