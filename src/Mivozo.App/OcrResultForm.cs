@@ -139,9 +139,10 @@ public sealed class OcrResultForm : Form {
         _info.Text = "Starting the OCR engine…";
         Running = Task.Run(() => OcrService.Recognize(_img, cts.Token), cts.Token).ContinueWith(t => {
             // Runs on the thread pool, so UI changes go through BeginInvoke; a disposed form is
-            // skipped.
+            // skipped, and one closed after this check has no handle left, so its BeginInvoke
+            // throws and the result is dropped.
             if (cts.IsCancellationRequested || IsDisposed) return;
-            BeginInvoke(() => {
+            try { BeginInvoke(() => {
                 // A Run started while this callback was queued has cancelled it.
                 if (cts.IsCancellationRequested) return;
                 if (t.IsFaulted) {
@@ -158,7 +159,7 @@ public sealed class OcrResultForm : Form {
                 _info.Text = $"{r.Engine}  •  {r.Device}  •  {r.Elapsed.TotalMilliseconds:F0} ms  •  {r.Lines.Count} line(s)";
                 if (r.Lines.Count == 0) _info.Text += "  —  no text found";
                 else CopyText(auto: true);          // copy as soon as it's ready — no click needed
-            });
+            }); } catch (InvalidOperationException) { }
         }, TaskScheduler.Default);
     }
 
