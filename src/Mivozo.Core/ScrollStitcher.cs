@@ -145,13 +145,13 @@ public sealed class ScrollStitcher
             {
                 // Frames wider than 96 px skip their rightmost 24 px, so a moving scrollbar does
                 // not break row matches.
-                int x1 = _w > 96 ? _w - IgnoreRight : _w;
-                int x0 = s * x1 / Seg, x2 = (s + 1) * x1 / Seg;
+                int hashedWidth = _w > 96 ? _w - IgnoreRight : _w;
+                int x0 = s * hashedWidth / Seg, x1 = (s + 1) * hashedWidth / Seg;
                 ulong hc = 1469598103934665603UL;                // FNV-1a style
                 int baseRow = y * _w * 4;
                 // Hashes every other pixel, RGB only, to halve the cost; alpha has no effect on
                 // matching.
-                for (int x = x0; x < x2; x += 2)
+                for (int x = x0; x < x1; x += 2)
                 {
                     int p = baseRow + x * 4;
                     hc = (hc ^ (f[p] | ((ulong)f[p + 1] << 8) | ((ulong)f[p + 2] << 16))) * 1099511628211UL;
