@@ -294,10 +294,10 @@ public sealed class MainForm : Form
     }
 
     /// <summary>
-    /// This unregisters ids 1 to 5, which covers every id defined above. It has to run before the
+    /// This unregisters ids HK_MAIN to HK_PRTSC, every id defined above. It has to run before the
     /// base call, while Handle still refers to the window the hotkeys were registered against.
     /// </summary>
-    protected override void OnHandleDestroyed(EventArgs e) { _prtscRetry.Stop(); for (int i = 1; i <= 5; i++) UnregisterHotKey(Handle, i); base.OnHandleDestroyed(e); }
+    protected override void OnHandleDestroyed(EventArgs e) { _prtscRetry.Stop(); for (int i = HK_MAIN; i <= HK_PRTSC; i++) UnregisterHotKey(Handle, i); base.OnHandleDestroyed(e); }
 
     protected override void WndProc(ref Message m)
     {
