@@ -1,4 +1,5 @@
 using Mivozo.Core;
+using Mivozo.Core.Ocr;
 
 namespace Mivozo.App;
 
@@ -389,7 +390,7 @@ internal static class SelfTests
         // Lines are joined with "\n", and the recognised text has "\r" removed, so only the text
         // itself is compared.
         var expected = string.Join("\n", OcrSample.Select(s => s.Text));
-        var models = Mivozo.Core.Ocr.OcrService.Models;
+        var models = OcrService.Models;
         if (!models.IsInstalled)
         {
             Console.WriteLine("ocr: downloading model…");
@@ -399,14 +400,14 @@ internal static class SelfTests
         }
         var devices = new[]
         {
-            Mivozo.Core.Ocr.OcrDevice.Auto, Mivozo.Core.Ocr.OcrDevice.Gpu,
-            Mivozo.Core.Ocr.OcrDevice.Npu, Mivozo.Core.Ocr.OcrDevice.Cpu,
+            OcrDevice.Auto, OcrDevice.Gpu,
+            OcrDevice.Npu, OcrDevice.Cpu,
         };
         foreach (var dev in devices)
         {
             try
             {
-                using var engine = new Mivozo.Core.Ocr.PaddleOcrEngine(models, dev);
+                using var engine = new PaddleOcrEngine(models, dev);
                 // Cold: first call builds the InferenceSession.
                 var cold = engine.Recognize(img).Elapsed;
                 // Also run a partial crop of the same image.
@@ -428,16 +429,16 @@ internal static class SelfTests
         }
 
         // Tight crop of just the Thai line: the detector must still find it.
-        using (var engine = new Mivozo.Core.Ocr.PaddleOcrEngine(models, Mivozo.Core.Ocr.OcrDevice.Auto))
+        using (var engine = new PaddleOcrEngine(models, OcrDevice.Auto))
         using (var tight = img.Clone(new Rectangle(18, 68, 120, 30), img.PixelFormat))
         {
             var got = engine.Recognize(tight).Text;
             fails += Report("ocr tight crop", got.StartsWith("สวัสดี"), $"got '{got}'");
         }
 
-        if (Mivozo.Core.Ocr.WindowsOcrEngine.IsAvailable)
+        if (WindowsOcrEngine.IsAvailable)
         {
-            using var win = new Mivozo.Core.Ocr.WindowsOcrEngine();
+            using var win = new WindowsOcrEngine();
             var result = win.Recognize(img);
             // The platform engine is only required to read the Latin line, and only when it
             // reports itself available.
