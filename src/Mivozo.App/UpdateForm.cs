@@ -133,7 +133,7 @@ public static class Updater
 public sealed class UpdateForm : Form
 {
     readonly UpdateInfo _info;
-    readonly System.Windows.Forms.ProgressBar _bar = new System.Windows.Forms.ProgressBar
+    readonly ProgressBar _bar = new ProgressBar
     {
         Dock = DockStyle.Top, Height = 8, Style = ProgressBarStyle.Continuous, Visible = false,
     };
